@@ -139,7 +139,7 @@ public partial class MainWindow : Window
     private async void Refresh_Click(object sender, RoutedEventArgs e)
     {
         RefreshButton.IsEnabled = false;
-        await App.Monitor.RefreshAsync(showSpinner: true);
+        await App.Monitor.RefreshAsync(live: true);
         RefreshButton.IsEnabled = true;
     }
 
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
         {
             await App.Api.SwitchAsync(item.Device.Id, on, source: "manual");
             // Refresh after switching so the badge reflects the plug's reported state.
-            await App.Monitor.RefreshAsync(showSpinner: true);
+            await App.Monitor.RefreshAsync(live: true);
         }
         catch (ApiException e)
         {
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
     {
         if (MessageBox.Show(this, "Sign out of SPlug on this PC? Battery automation stops until you sign in again.",
                 "SPlug", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-            App.Current.SignOut(quitAfter: false);
+            App.Current.SignOut(expired: false);
     }
 
     // MARK: - Lifecycle
