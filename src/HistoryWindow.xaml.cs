@@ -11,6 +11,8 @@ namespace SPlug.Desktop;
 public partial class HistoryWindow : Window
 {
     private readonly DeviceDto _device;
+    /// <summary>Counts loads, so a response that a newer load overtook is dropped.</summary>
+    private int _loads;
 
     /// <summary>Where an "on" or an "off" came from and how to colour it; anything unknown stays grey.</summary>
     private static readonly Dictionary<string, (string label, string background, string colour)> Reasons = new()
@@ -43,16 +45,19 @@ public partial class HistoryWindow : Window
     {
         // Each days option stores its number of days as a string Tag.
         int days = int.Parse((string)((ComboBoxItem)DaysBox.SelectedItem).Tag);
+        int load = ++_loads;
         StatusText.Text = "Loading…";
         EventList.ItemsSource = null;
         try
         {
             var events = await App.Api.HistoryAsync(_device.Id, days);
+            if (load != _loads) return;
             EventList.ItemsSource = events.Select(Row).ToList();
             StatusText.Text = events.Count == 0 ? "Nothing happened in this period." : "";
         }
         catch (ApiException err)
         {
+            if (load != _loads) return;
             // A bad-gateway status means the upstream history source failed, which gets its own
             // retry message; other errors show as the server sent them.
             StatusText.Text = err.Status == System.Net.HttpStatusCode.BadGateway

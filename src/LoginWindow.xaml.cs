@@ -40,8 +40,8 @@ public partial class LoginWindow : Window
     private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
     {
         // Enter in the password box submits the same way as the button, including the empty-field
-        // check.
-        if (e.Key == Key.Enter) Submit_Click(sender, e);
+        // check, and not while the disabled button shows a request in flight.
+        if (e.Key == Key.Enter && SubmitButton.IsEnabled) Submit_Click(sender, e);
     }
 
     private async void Submit_Click(object sender, RoutedEventArgs e)

@@ -85,7 +85,7 @@ public partial class MainWindow : Window
 
         App.Monitor.Updated += OnDevicesUpdated;
         App.Monitor.Failed += OnRefreshFailed;
-        App.Battery.Changed += () => Dispatcher.BeginInvoke(LoadBatterySettings);
+        App.Battery.Changed += OnBatteryChanged;
 
         TonesBox.IsChecked = App.Settings.AlertTones;
         AutostartBox.IsChecked = Autostart.IsEnabled;
@@ -119,6 +119,8 @@ public partial class MainWindow : Window
         UpdateAgo();
         RefreshBatteryPlugChoices();
     });
+
+    private void OnBatteryChanged() => Dispatcher.BeginInvoke(LoadBatterySettings);
 
     private void OnRefreshFailed(ApiException e) => Dispatcher.BeginInvoke(() =>
     {
@@ -224,6 +226,12 @@ public partial class MainWindow : Window
             return;
         }
 
+        // The battery is back after a no-battery reading, so undo what that reading set.
+        if (NoBatteryText.Visibility == Visibility.Visible)
+        {
+            BatteryControls.IsEnabled = true;
+            NoBatteryText.Visibility = Visibility.Collapsed;
+        }
         BatteryLevelText.Text = $"{power.LevelPct}%";
         BatteryStatusText.Text = power.PluggedIn switch
         {
@@ -392,10 +400,11 @@ public partial class MainWindow : Window
     public void CloseForReal()
     {
         _closingForReal = true;
-        // Unhook from the app-wide monitor before closing, or its events would keep reaching a
-        // closed window.
+        // Unhook from the app-wide monitor and battery automation before closing, or their events
+        // would keep reaching a closed window.
         App.Monitor.Updated -= OnDevicesUpdated;
         App.Monitor.Failed -= OnRefreshFailed;
+        App.Battery.Changed -= OnBatteryChanged;
         _batteryTimer.Stop();
         Close();
     }

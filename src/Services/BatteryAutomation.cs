@@ -86,25 +86,31 @@ public sealed class BatteryAutomation : IDisposable
         // server.
         await _api.SaveBatteryRuleAsync(deviceId, enabled, high, low);
 
-        if (enabled)
+        // Waits out a running tick, so its late state write can't undo the re-arm below.
+        await _busy.WaitAsync();
+        try
         {
-            _settings.BatteryDeviceId = deviceId;
-            _settings.HighPct = high;
-            _settings.LowPct = low;
-            _settings.BatteryEnabled = true;
-            _settings.BatteryPausedReason = null;
-            // Re-arming lets new thresholds act on the next tick even if the old state was
-            // waiting.
-            _settings.BatteryState = BatteryRuleState.Armed;
-        }
-        else if (_settings.BatteryDeviceId == deviceId)
-        {
-            _settings.BatteryEnabled = false;
-            _settings.BatteryPausedReason = null;
-            _settings.BatteryState = BatteryRuleState.Armed;
-        }
+            if (enabled)
+            {
+                _settings.BatteryDeviceId = deviceId;
+                _settings.HighPct = high;
+                _settings.LowPct = low;
+                _settings.BatteryEnabled = true;
+                _settings.BatteryPausedReason = null;
+                // Re-arming lets new thresholds act on the next tick even if the old state was
+                // waiting.
+                _settings.BatteryState = BatteryRuleState.Armed;
+            }
+            else if (_settings.BatteryDeviceId == deviceId)
+            {
+                _settings.BatteryEnabled = false;
+                _settings.BatteryPausedReason = null;
+                _settings.BatteryState = BatteryRuleState.Armed;
+            }
 
-        _settings.Save();
+            _settings.Save();
+        }
+        finally { _busy.Release(); }
         Changed?.Invoke();
         _ = TickAsync();
     }
@@ -174,8 +180,10 @@ public sealed class BatteryAutomation : IDisposable
         if (now.PluggedIn != true) return;
 
         // The plug is switched back on before pausing so this PC is not left without its charger.
-        await SendAsync(deviceId, true);
-        const string reason = "Paused: when SPlug turned the plug off, this PC kept charging, so it's on a different charger. SPlug turned the plug back on. Turn battery automation on only on the device that charges from this plug.";
+        bool backOn = await SendAsync(deviceId, true);
+        string reason = "Paused: when SPlug turned the plug off, this PC kept charging, so it's on a different charger. "
+            + (backOn ? "SPlug turned the plug back on." : "SPlug couldn't turn the plug back on, so it is still off.")
+            + " Turn battery automation on only on the device that charges from this plug.";
         _settings.BatteryEnabled = false;
         _settings.BatteryPausedReason = reason;
         _settings.Save();

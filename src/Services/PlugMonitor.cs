@@ -52,8 +52,9 @@ public sealed class PlugMonitor : IDisposable
     public void Stop()
     {
         _timer.Change(Timeout.Infinite, Timeout.Infinite);
-        // Clearing means the first refresh after a restart sets a baseline and plays no tones.
-        _last.Clear();
+        // Clearing means the first refresh after a restart sets a baseline and plays no tones. The
+        // lock keeps it from racing a refresh still running on a pool thread.
+        lock (_last) _last.Clear();
     }
 
     public bool Foreground
@@ -98,25 +99,28 @@ public sealed class PlugMonitor : IDisposable
 
     private void PlayTonesForChanges(List<DeviceDto> devices)
     {
-        foreach (var d in devices)
+        lock (_last)
         {
-            var now = (d.SwitchOn, d.IsOnline == 1);
-            // A device seen for the first time only records a baseline.
-            if (_last.TryGetValue(d.Id, out var before) && _settings.AlertTones)
+            foreach (var d in devices)
             {
-                // An online change takes priority, and with it no switch tone plays for the same
-                // refresh.
-                if (before.Online != now.Item2)
+                var now = (d.SwitchOn, d.IsOnline == 1);
+                // A device seen for the first time only records a baseline.
+                if (_last.TryGetValue(d.Id, out var before) && _settings.AlertTones)
                 {
-                    AlertTones.Play(now.Item2 ? PlugTone.Connected : PlugTone.Disconnected);
+                    // An online change takes priority, and with it no switch tone plays for the same
+                    // refresh.
+                    if (before.Online != now.Item2)
+                    {
+                        AlertTones.Play(now.Item2 ? PlugTone.Connected : PlugTone.Disconnected);
+                    }
+                    else if (now.Item2 && before.SwitchOn != null && now.SwitchOn != null && before.SwitchOn != now.SwitchOn)
+                    {
+                        AlertTones.Play(now.SwitchOn.Value ? PlugTone.On : PlugTone.Off);
+                    }
                 }
-                else if (now.Item2 && before.SwitchOn != null && now.SwitchOn != null && before.SwitchOn != now.SwitchOn)
-                {
-                    AlertTones.Play(now.SwitchOn.Value ? PlugTone.On : PlugTone.Off);
-                }
+                // Updated even with tones off, so turning them on later does not replay old changes.
+                _last[d.Id] = now;
             }
-            // Updated even with tones off, so turning them on later does not replay old changes.
-            _last[d.Id] = now;
         }
     }
 
