@@ -84,7 +84,7 @@ public sealed class PlugMonitor : IDisposable
             // Zero asks for live data; otherwise 25 in the foreground or 100 in the background is
             // passed to DevicesAsync.
             var list = await _api.DevicesAsync(live ? 0 : (_foreground ? 25 : 100));
-            PlayTonesForChanges(list);
+            lock (_last) PlayTonesForChanges(list);
             Updated?.Invoke(list);
         }
         catch (ApiException ex)
@@ -99,28 +99,25 @@ public sealed class PlugMonitor : IDisposable
 
     private void PlayTonesForChanges(List<DeviceDto> devices)
     {
-        lock (_last)
+        foreach (var d in devices)
         {
-            foreach (var d in devices)
+            var now = (d.SwitchOn, d.IsOnline == 1);
+            // A device seen for the first time only records a baseline.
+            if (_last.TryGetValue(d.Id, out var before) && _settings.AlertTones)
             {
-                var now = (d.SwitchOn, d.IsOnline == 1);
-                // A device seen for the first time only records a baseline.
-                if (_last.TryGetValue(d.Id, out var before) && _settings.AlertTones)
+                // An online change takes priority, and with it no switch tone plays for the same
+                // refresh.
+                if (before.Online != now.Item2)
                 {
-                    // An online change takes priority, and with it no switch tone plays for the same
-                    // refresh.
-                    if (before.Online != now.Item2)
-                    {
-                        AlertTones.Play(now.Item2 ? PlugTone.Connected : PlugTone.Disconnected);
-                    }
-                    else if (now.Item2 && before.SwitchOn != null && now.SwitchOn != null && before.SwitchOn != now.SwitchOn)
-                    {
-                        AlertTones.Play(now.SwitchOn.Value ? PlugTone.On : PlugTone.Off);
-                    }
+                    AlertTones.Play(now.Item2 ? PlugTone.Connected : PlugTone.Disconnected);
                 }
-                // Updated even with tones off, so turning them on later does not replay old changes.
-                _last[d.Id] = now;
+                else if (now.Item2 && before.SwitchOn != null && now.SwitchOn != null && before.SwitchOn != now.SwitchOn)
+                {
+                    AlertTones.Play(now.SwitchOn.Value ? PlugTone.On : PlugTone.Off);
+                }
             }
+            // Updated even with tones off, so turning them on later does not replay old changes.
+            _last[d.Id] = now;
         }
     }
 
