@@ -72,7 +72,8 @@ public partial class HistoryWindow : Window
         bool isSwitch = ev.Event is "on" or "off";
         // An unknown source keeps its raw text as the label but gets grey styling; a null source
         // gets an empty label.
-        var reason = ev.Source is not null && Reasons.TryGetValue(ev.Source, out var r) ? r : (ev.Source ?? "", "GreyBg", "Grey");
+        (string label, string background, string colour) reason =
+            ev.Source is not null && Reasons.TryGetValue(ev.Source, out var r) ? r : (ev.Source ?? "", "GreyBg", "Grey");
         // "Today" reads nicer than the full date for what's happened this morning.
         string when = local.ToString(local.Date == DateTime.Today ? "'Today' HH:mm:ss" : "dd MMM HH:mm:ss");
 
@@ -89,9 +90,9 @@ public partial class HistoryWindow : Window
             // The switch rows are the point of the table; drops and reconnects read as footnotes.
             WhatWeight = isSwitch ? FontWeights.SemiBold : FontWeights.Normal,
             WhatOpacity = isSwitch ? 1.0 : 0.7,
-            Reason = reason.Item1,
-            Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[reason.Item2],
-            Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[reason.Item3],
+            Reason = reason.label,
+            Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[reason.background],
+            Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[reason.colour],
             // Bare reachability events carry no source, so they don't get a pill.
             ReasonVisibility = isSwitch && ev.Source is not null ? Visibility.Visible : Visibility.Collapsed
         };

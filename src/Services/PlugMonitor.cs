@@ -101,17 +101,17 @@ public sealed class PlugMonitor : IDisposable
     {
         foreach (var d in devices)
         {
-            var now = (d.SwitchOn, d.IsOnline == 1);
+            var now = (d.SwitchOn, Online: d.IsOnline == 1);
             // A device seen for the first time only records a baseline.
             if (_last.TryGetValue(d.Id, out var before) && _settings.AlertTones)
             {
                 // An online change takes priority, and with it no switch tone plays for the same
                 // refresh.
-                if (before.Online != now.Item2)
+                if (before.Online != now.Online)
                 {
-                    AlertTones.Play(now.Item2 ? PlugTone.Connected : PlugTone.Disconnected);
+                    AlertTones.Play(now.Online ? PlugTone.Connected : PlugTone.Disconnected);
                 }
-                else if (now.Item2 && before.SwitchOn != null && now.SwitchOn != null && before.SwitchOn != now.SwitchOn)
+                else if (now.Online && before.SwitchOn != null && now.SwitchOn != null && before.SwitchOn != now.SwitchOn)
                 {
                     AlertTones.Play(now.SwitchOn.Value ? PlugTone.On : PlugTone.Off);
                 }
