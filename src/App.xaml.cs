@@ -256,11 +256,7 @@ public partial class App : Application
     {
         // Balloons go through the dispatcher so any thread may call this; nothing shows before the
         // tray exists.
-        Current?.Dispatcher.BeginInvoke(new System.Action(() =>
-        {
-            var tray = Current._tray;
-            tray?.ShowBalloonTip(8000, title, text, WForms.ToolTipIcon.Info);
-        }));
+        Current?.Dispatcher.BeginInvoke(() => Current._tray?.ShowBalloonTip(8000, title, text, WForms.ToolTipIcon.Info));
     }
 
     public static void Log(Exception e)
@@ -270,7 +266,7 @@ public partial class App : Application
         {
             var dir = AppSettings.Folder;
             Directory.CreateDirectory(dir);
-            File.AppendAllText(Path.Combine(dir, "error.log"), $"{System.DateTime.Now:u} {e}\n\n");
+            File.AppendAllText(Path.Combine(dir, "error.log"), $"{DateTime.Now:u} {e}\n\n");
         }
         catch { }
     }

@@ -41,7 +41,7 @@ public partial class HistoryWindow : Window
         if (IsLoaded) await LoadAsync();
     }
 
-    private async System.Threading.Tasks.Task LoadAsync()
+    private async Task LoadAsync()
     {
         // Each days option stores its number of days as a string Tag.
         int days = int.Parse((string)((ComboBoxItem)DaysBox.SelectedItem).Tag);
@@ -91,8 +91,8 @@ public partial class HistoryWindow : Window
             WhatWeight = isSwitch ? FontWeights.SemiBold : FontWeights.Normal,
             WhatOpacity = isSwitch ? 1.0 : 0.7,
             Reason = reason.label,
-            Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[reason.background],
-            Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[reason.colour],
+            Background = PlugItem.Res(reason.background),
+            Foreground = PlugItem.Res(reason.colour),
             // Bare reachability events carry no source, so they don't get a pill.
             ReasonVisibility = isSwitch && ev.Source is not null ? Visibility.Visible : Visibility.Collapsed
         };

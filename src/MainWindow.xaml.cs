@@ -25,15 +25,12 @@ public sealed class PlugItem
         }
         else
         {
-            (string text, Brush background, Brush foreground) = d.SwitchOn switch
+            (BadgeText, BadgeBackground, BadgeForeground) = d.SwitchOn switch
             {
                 true  => ("ON",  Res("OnBg"),  Res("On")),
                 false => ("OFF", Res("OffBg"), Res("Off")),
                 _     => ("?",   Res("GreyBg"), Res("Grey")),
             };
-            BadgeText = text;
-            BadgeBackground = background;
-            BadgeForeground = foreground;
         }
 
         Detail = d.IsOnline == 1
@@ -151,8 +148,8 @@ public partial class MainWindow : Window
     private async Task SwitchAsync(object sender, bool on)
     {
         // Buttons carry their PlugItem in Tag; anything else is ignored.
-        if (sender is not Button { Tag: PlugItem item }) return;
-        ((Button)sender).IsEnabled = false;
+        if (sender is not Button { Tag: PlugItem item } button) return;
+        button.IsEnabled = false;
         try
         {
             await App.Api.SwitchAsync(item.Device.Id, on, source: "manual");
@@ -165,7 +162,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            ((Button)sender).IsEnabled = true;
+            button.IsEnabled = true;
         }
     }
 

@@ -20,7 +20,7 @@ public partial class SchedulesWindow : Window
         Loaded += async (_, _) => await LoadAsync();
     }
 
-    private async System.Threading.Tasks.Task LoadAsync()
+    private async Task LoadAsync()
     {
         StatusText.Text = "Loading…";
         ScheduleList.ItemsSource = null;
@@ -90,7 +90,7 @@ public partial class SchedulesWindow : Window
 
     /// <summary>Runs one change, then lists again so the rows show what the server now holds, also
     /// after a refusal, which puts a clicked checkbox back.</summary>
-    private async System.Threading.Tasks.Task ChangeAsync(Func<System.Threading.Tasks.Task> change)
+    private async Task ChangeAsync(Func<Task> change)
     {
         string? error = null;
         try

@@ -174,10 +174,9 @@ public sealed class BatteryAutomation : IDisposable
     private async Task VerifyOffAsync(int deviceId)
     {
         await Task.Delay(VerifyDelay);
-        var now = PowerReading.Now();
         // Only a clear "still charging" pauses the rule; unknown or unplugged means the plug did
         // cut the power.
-        if (now.PluggedIn != true) return;
+        if (PowerReading.Now().PluggedIn != true) return;
 
         // The plug is switched back on before pausing so this PC is not left without its charger.
         bool backOn = await SendAsync(deviceId, true);
@@ -194,8 +193,7 @@ public sealed class BatteryAutomation : IDisposable
     private async Task VerifyOnAsync()
     {
         await Task.Delay(VerifyDelay);
-        var now = PowerReading.Now();
-        if (now.PluggedIn != false) return;
+        if (PowerReading.Now().PluggedIn != false) return;
 
         _notify("PC not charging", "SPlug turned the plug on because your battery is low, but this PC hasn't started charging. Is its charger connected to that plug?");
     }
