@@ -197,7 +197,7 @@ public partial class MainWindow : Window
     private void Tab_Checked(object sender, RoutedEventArgs e)
     {
         // Checked fires for the default tab before the panels exist.
-        if (PlugsPanel is null) return;   // fires while InitializeComponent wires things up
+        if (PlugsPanel is null) return;
         PlugsPanel.Visibility = PlugsTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         BatteryPanel.Visibility = BatteryTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         SettingsPanel.Visibility = SettingsTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
@@ -260,10 +260,10 @@ public partial class MainWindow : Window
     {
         _loadingBattery = true;
         AppSettings s = App.Settings;
-        DeviceDto? m = BatteryPlugBox.SelectedItem as DeviceDto;
+        DeviceDto? plug = BatteryPlugBox.SelectedItem as DeviceDto;
         // Saved battery settings belong to one plug. Picking any other plug shows the checkbox
         // cleared and no paused reason, even while automation runs for the saved one.
-        bool ours = m is not null && m.Id == s.BatteryDeviceId;
+        bool ours = plug is not null && plug.Id == s.BatteryDeviceId;
         BatteryEnabledBox.IsChecked = ours && s.BatteryEnabled;
         // Stored levels are clamped to the slider ranges (high 50–100, low 5–49), so high is
         // always above low; a stored 30/80 pair shows as 50/49.
@@ -334,7 +334,7 @@ public partial class MainWindow : Window
             ShowBanner(e.Message);
             // ApplyAsync failed, so reload the stored settings and the checkbox goes back to what
             // was last saved.
-            LoadBatterySettings();   // put the checkbox back
+            LoadBatterySettings();
         }
         finally
         {
@@ -389,7 +389,7 @@ public partial class MainWindow : Window
         if (_closingForReal) return;
         // Cancelling keeps the window and its subscriptions alive while the tray app runs; only
         // CloseForReal lets it close.
-        e.Cancel = true;        // closing just hides the window
+        e.Cancel = true;
         Hide();
         App.Current.MainHidden();
     }
